@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using TombLib.IO;
 
 namespace PRJ2_Extractor.Core
 {

@@ -147,7 +147,7 @@ public static class TenExporter
         ts.Ceiling.SplitDirectionIsXEqualsZ = ceiling.SplitDirectionIsXEqualsZ;
     }
 
-    private static void AddPortals(Level level, TenLevel ten, Room[] rooms, List<string> warnings)
+    internal static void AddPortals(Level level, TenLevel ten, Room[] rooms, List<string> warnings)
     {
         // Portals are mirrored: add each pair once, from the lower-numbered room.
         for (int i = 0; i < ten.Rooms.Count; i++)

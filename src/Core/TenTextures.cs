@@ -45,14 +45,20 @@ internal static class TenTextures
 
             string file = Path.Combine(directory, $"{prefix}{i:D2}.png");
             File.WriteAllBytes(file, colorMap);
-            LevelTexture texture = new(level.Settings, level.Settings.MakeRelative(file, VariableType.LevelDirectory), false, true);
-            level.Settings.Textures.Add(texture);
-            if (texture.LoadException is { } exception)
-                warnings.Add($"Texture atlas '{file}' failed to load: {exception.Message}");
-            textures[i] = texture;
+            textures[i] = Register(level, file, warnings);
         }
 
         return textures;
+    }
+
+    /// <summary>Registers an image file as a level texture, by its path relative to the project.</summary>
+    public static LevelTexture Register(Level level, string file, List<string> warnings)
+    {
+        LevelTexture texture = new(level.Settings, level.Settings.MakeRelative(file, VariableType.LevelDirectory), false, true);
+        level.Settings.Textures.Add(texture);
+        if (texture.LoadException is { } exception)
+            warnings.Add($"Texture atlas '{file}' failed to load: {exception.Message}");
+        return texture;
     }
 
     // ------------------------------------------------------------------------------------------

@@ -213,26 +213,34 @@ public sealed class TenLevel
     }
 
     /// <summary>Reads the trigger chain starting at a floordata index. Null if it's not a valid trigger.</summary>
-    public TrTrigger? ReadTrigger(int index)
+    public TrTrigger? ReadTrigger(int index) => ReadTrigger(FloorData, index, type => type is 1 or 12 or 16 or 17, out _);
+
+    /// <summary>
+    /// Reads the trigger chain starting at a floordata index, in any level's floordata. Action types for which hasExtra
+    /// is true are followed by an extra word; end is the index after the chain's last word.
+    /// </summary>
+    internal static TrTrigger? ReadTrigger(short[] floorData, int index, Func<int, bool> hasExtra, out int end)
     {
-        if (index < 0 || index + 2 >= FloorData.Length) return null;
+        end = index;
+        if (index < 0 || index + 2 >= floorData.Length) return null;
         var trigger = new TrTrigger
         {
-            SubFunction = ((ushort)FloorData[index] >> 8),
-            Setup = (ushort)FloorData[index + 1],
+            // Bits 8-14; bit 15 marks the sector's last floordata function.
+            SubFunction = ((ushort)floorData[index] >> 8) & 0x7F,
+            Setup = (ushort)floorData[index + 1],
         };
         int pos = index + 2;
         ushort value;
         do
         {
-            if (pos >= FloorData.Length) break;
-            value = (ushort)FloorData[pos++];
+            if (pos >= floorData.Length) break;
+            value = (ushort)floorData[pos++];
             int type = (value >> 10) & 0x1F;
             var action = new TrTriggerAction { Type = type, Param = (ushort)(value & 0x3FF) };
-            if (type is 1 or 12 or 16 or 17) // action types followed by an extra word
+            if (hasExtra(type)) // action types followed by an extra word
             {
-                if (pos >= FloorData.Length) break;
-                value = (ushort)FloorData[pos++];
+                if (pos >= floorData.Length) break;
+                value = (ushort)floorData[pos++];
                 action.HasExtra = true;
                 action.Extra = value;
             }
@@ -243,6 +251,7 @@ public sealed class TenLevel
             var last = trigger.Actions[^1];
             if (last.HasExtra) { last.Extra &= 0x7FFF; }
         }
+        end = pos;
         return trigger.Actions.Count > 0 ? trigger : null;
     }
 

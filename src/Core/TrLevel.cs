@@ -253,7 +253,9 @@ public sealed class TrLevel
         {
             r.ReadByte(); // water scheme
             r.ReadByte(); // reverb
-            room.AlternateGroup = r.ReadByte(); // TR3: filler
+            byte group = r.ReadByte(); // a filler in TR3
+            if (Game == 4)
+                room.AlternateGroup = group;
         }
         return room;
     }

@@ -41,7 +41,7 @@ public sealed class TrLevelTests : IDisposable
         Assert.Equal((0, 3072, 4, 3, 4, 4), (a.X, b.X, a.NumX, a.NumZ, b.NumX, b.NumZ));
         Assert.Equal((0, -2048), (a.YBottom, a.YTop));
         Assert.Equal((2, 9), ((int)a.AlternateRoom, a.Flags));
-        Assert.Equal(game >= 3 ? 1 : 0, a.AlternateGroup);
+        Assert.Equal(game >= 4 ? 1 : 0, a.AlternateGroup);
         Assert.Equal((-127, -127), ((int)a.Sectors[0].Floor, (int)a.Sectors[0].Ceiling));
         Assert.Equal((0, -8), ((int)a.Sectors[1 * 3 + 1].Floor, (int)a.Sectors[1 * 3 + 1].Ceiling));
 
@@ -88,11 +88,8 @@ public sealed class TrLevelTests : IDisposable
         TrWriter.RoomSpec room = writer.AddRoom(0, 0, 3, 3);
         // Flipeffect 10 followed by its extra word, then object 0 (the end).
         room.Set(1, 1, writer.Fd(0x8004, 0x0000, 0x240A, 0x0305, 0x8000));
-        // 'NG', a level flags chunk saying it uses the NG triggers and a version chunk, then 'NGLE' and the size.
-        ushort[] words = { 18254, 4, 0x800D, 1, 0, 6, 0x8024, 1, 3, 0, 7 };
-        var tail = words.SelectMany(BitConverter.GetBytes).Concat(BitConverter.GetBytes(0x454C474Eu))
-            .Concat(BitConverter.GetBytes((uint)(words.Length * 2 + 8))).ToArray();
-        writer.Tail = tail;
+        // A level flags chunk saying it uses the NG triggers, and a version chunk.
+        writer.Tail = TrWriter.NgTail(4, 0x800D, 1, 0, 6, 0x8024, 1, 3, 0, 7);
 
         TrLevel level = Load(writer.Build(), ".tr4", out string? error);
 

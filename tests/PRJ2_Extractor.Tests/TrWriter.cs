@@ -113,6 +113,14 @@ internal sealed class TrWriter
         return ms.ToArray();
     }
 
+    /// <summary>An NG tail: the 'NG' header, the chunk words, then 'NGLE' and the size of it all.</summary>
+    public static byte[] NgTail(params ushort[] chunkWords)
+    {
+        ushort[] words = chunkWords.Prepend((ushort)18254).ToArray();
+        return words.SelectMany(BitConverter.GetBytes).Concat(BitConverter.GetBytes(0x454C474Eu))
+            .Concat(BitConverter.GetBytes((uint)(words.Length * 2 + 8))).ToArray();
+    }
+
     private static void Chunk(BinaryWriter w, byte[] bytes)
     {
         var packed = new MemoryStream();
@@ -279,7 +287,7 @@ internal sealed class TrWriter
 
     /// <summary>
     /// The level the reader and exporter tests share: room 0 (4x3 at the origin, water and horizon flags, flipped to
-    /// room 2 in group 1) joined by a wall portal to room 1 (4x4 at X 3072), which holds a slanted, a triangulated
+    /// room 2 in group 1) joined by a wall portal to room 1 (4x4 at X 3072, its bottom at Y 256), which holds a slanted, a triangulated
     /// (TR3 on), a wall and a kill-and-climb sector. Room 0's two inner sectors hold one pad trigger that names
     /// entity 0, camera 0 (with its extra word), the sink in camera entry 1, flipmap 1 and, in TR4/TR5, flyby 0.
     /// </summary>
@@ -289,6 +297,7 @@ internal sealed class TrWriter
         RoomSpec a = w.AddRoom(0, 0, 4, 3);
         RoomSpec b = w.AddRoom(3072, 0, 4, 4);
         RoomSpec flipped = w.AddRoom(0, 0, 4, 3);
+        b.YBottom = 256;
         a.Flags = 1 | 8;
         a.AlternateRoom = 2;
         a.AlternateGroup = flipped.AlternateGroup = 1;

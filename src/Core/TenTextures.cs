@@ -37,7 +37,7 @@ internal static class TenTextures
         for (int i = 0; i < atlases.Count; i++)
         {
             byte[] colorMap = atlases[i].ColorMap;
-            if (colorMap.Length <= 8 || colorMap[0] != 0x89 || colorMap[1] != (byte)'P' || colorMap[2] != (byte)'N' || colorMap[3] != (byte)'G')
+            if (!IsPng(colorMap))
             {
                 warnings.Add($"Texture atlas {prefix}{i} is not a PNG (DDS atlases are not supported yet); its faces stay untextured.");
                 continue;
@@ -50,6 +50,10 @@ internal static class TenTextures
 
         return textures;
     }
+
+    /// <summary>Whether an atlas's colour map holds a PNG, by its signature.</summary>
+    public static bool IsPng(byte[] colorMap) =>
+        colorMap.Length > 8 && colorMap[0] == 0x89 && colorMap[1] == (byte)'P' && colorMap[2] == (byte)'N' && colorMap[3] == (byte)'G';
 
     /// <summary>Registers an image file as a level texture, by its path relative to the project.</summary>
     public static LevelTexture Register(Level level, string file, List<string> warnings)

@@ -1,4 +1,3 @@
-using System.Numerics;
 using PRJ2_Extractor.Models;
 using TombLib;
 using TombLib.LevelData;

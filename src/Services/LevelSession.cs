@@ -40,7 +40,7 @@ public sealed class LevelSession : IDisposable
             ten.SoundSources.Count, new LevelStat("Room atlases", ten.RoomAtlases.Count));
 
         byte[]? png = ten.RoomAtlases.FirstOrDefault()?.ColorMap;
-        if (png is { Length: > 8 } && png[0] == 0x89 && png[1] == (byte)'P' && png[2] == (byte)'N' && png[3] == (byte)'G')
+        if (png != null && TenTextures.IsPng(png))
         {
             var decoder = new PngBitmapDecoder(new MemoryStream(png), BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
             TextureBitmap = decoder.Frames[0];

@@ -83,7 +83,6 @@ public sealed class TrLevel
         byte[] tiles8 = Bytes(r, tiles * 65536L);
         if (Game >= 2)
             Atlas = Argb1555ToBgra(Bytes(r, tiles * 131072L));
-        r.ReadUInt32(); // unused
         progress?.Report(30);
 
         ReadLevelData(r, progress);
@@ -143,7 +142,7 @@ public sealed class TrLevel
         SkipCounted(r, 2); // animation commands
         SkipCounted(r, 4); // mesh trees
         SkipCounted(r, 2); // frames
-        SkipCounted(r, 18); // models
+        SkipCounted(r, Game == 5 ? 20 : 18); // models
         SkipCounted(r, 32); // static meshes
         if (Game <= 2)
             SkipCounted(r, 20); // object textures
@@ -260,7 +259,7 @@ public sealed class TrLevel
         return room;
     }
 
-    /// <summary>A TR5 room: a 216-byte header, lights, sectors, portals and statics, then layers, faces and vertices.</summary>
+    /// <summary>A TR5 room: a 216-byte header, lights, fog bulbs, sectors, portals and statics, then layers, faces and vertices.</summary>
     private TrRoom ReadTr5Room(BinaryReader r)
     {
         if (r.ReadUInt32() != 0x414C4558) // "XELA"
@@ -283,10 +282,13 @@ public sealed class TrLevel
         Skip(r, 1, 20); // fillers and separators
         room.AlternateRoom = r.ReadInt16();
         room.Flags = r.ReadUInt16();
-        Skip(r, 1, 128); // the rest of the header
+        Skip(r, 1, 76); // unknowns, position, face counts, light offsets and the second light count
+        uint fogBulbs = r.ReadUInt32();
+        Skip(r, 1, 48); // the rest of the header
 
         for (int i = 0; i < lights; i++)
             room.Lights.Add(ReadTr5Light(r));
+        Skip(r, fogBulbs, 36); // fog bulbs
         ReadSectors(r, room);
         ReadPortals(r, room);
         r.ReadUInt16(); // separator

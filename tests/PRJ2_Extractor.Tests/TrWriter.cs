@@ -70,7 +70,6 @@ internal sealed class TrWriter
                 var tiles8 = new byte[Tiles * 65536];
                 tiles8[65536] = 1;
                 w.Write(tiles8);
-                w.Write(0u);
                 WriteLevelData(w);
                 w.Write(new byte[8192]);
                 var palette = new byte[768];
@@ -85,7 +84,6 @@ internal sealed class TrWriter
                 var tiles16 = new byte[Tiles * 131072];
                 tiles16[131073] = 0xFC; // 0xFC00: opaque, red 31
                 w.Write(tiles16);
-                w.Write(0u);
                 WriteLevelData(w);
                 break;
             default:
@@ -140,8 +138,11 @@ internal sealed class TrWriter
         w.Write((uint)FloorData.Count);
         foreach (ushort word in FloorData)
             w.Write(word);
-        for (int i = 0; i < 10; i++)
-            w.Write(0u); // mesh data, mesh pointers, animations ... static meshes
+        for (int i = 0; i < 8; i++)
+            w.Write(0u); // mesh data, mesh pointers, animations ... frames
+        w.Write(Game == 5 ? 1u : 0u); // models: TR5's ends in 0xFFEF
+        if (Game == 5) { w.Write(0u); w.Write(new byte[14]); w.Write((ushort)0xFFEF); }
+        w.Write(0u); // static meshes
         if (Game <= 2) w.Write(0u); // object textures
         if (Game == 4) w.Write("SPR"u8);
         if (Game == 5) w.Write("SPR\0"u8);
@@ -221,7 +222,7 @@ internal sealed class TrWriter
         if (Game >= 3) { w.Write((byte)0); w.Write((byte)0); w.Write(r.AlternateGroup); }
     }
 
-    /// <summary>A 216-byte header from "XELA" on, lights, sectors, portals, a separator and statics.</summary>
+    /// <summary>A 216-byte header from "XELA" on, lights, a fog bulb, sectors, portals, a separator and statics.</summary>
     private static void WriteTr5Room(BinaryWriter w, RoomSpec r)
     {
         var body = new MemoryStream();
@@ -234,7 +235,9 @@ internal sealed class TrWriter
         b.Write((byte)0); b.Write(r.AlternateGroup); b.Write((ushort)0);
         b.Write(new byte[20]);
         b.Write(r.AlternateRoom); b.Write(r.Flags);
-        b.Write(new byte[128]);
+        b.Write(new byte[76]);
+        b.Write(1u); // one fog bulb
+        b.Write(new byte[48]);
         foreach (var l in r.Lights)
         {
             b.Write((float)l.X); b.Write((float)l.Y); b.Write((float)l.Z);
@@ -245,6 +248,7 @@ internal sealed class TrWriter
             b.Write(new byte[24]);
             b.Write((byte)1); b.Write(new byte[3]);
         }
+        b.Write(new byte[36]); // the fog bulb
         WriteSectors(b, r);
         WritePortals(b, r);
         b.Write((ushort)0xCDCD);

@@ -321,11 +321,12 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         // Cleared so Show in Folder cannot point at an export of the previous level.
         LastExportPath = null;
 
-        // HasLevel, CanEditOutput and WindowTitle are computed from _session, so they are raised
-        // by hand.
+        // HasLevel, CanEditOutput, WindowTitle and OutputSummary are computed from _session, so
+        // they are raised by hand.
         OnPropertyChanged(nameof(HasLevel));
         OnPropertyChanged(nameof(CanEditOutput));
         OnPropertyChanged(nameof(WindowTitle));
+        OnPropertyChanged(nameof(OutputSummary));
         CommandManager.InvalidateRequerySuggested();
     }
 

@@ -87,14 +87,10 @@ internal static class TenSectors
         {
             // The corners come from the triangle that is not a wall.
             var surface = hasWall0 ? planes[1] : planes[0];
-            var surfaceXnZn = Height(surface, -HalfSector, -HalfSector, roomY);
-            var xpZn = Height(surface, HalfSector, -HalfSector, roomY);
-            var surfaceXnZp = Height(surface, -HalfSector, HalfSector, roomY);
-            var surfaceXpZp = Height(surface, HalfSector, HalfSector, roomY);
-            info.XnZn = surfaceXnZn;
-            info.XpZn = xpZn;
-            info.XnZp = surfaceXnZp;
-            info.XpZp = surfaceXpZp;
+            info.XnZn = Height(surface, -HalfSector, -HalfSector, roomY);
+            info.XpZn = Height(surface, HalfSector, -HalfSector, roomY);
+            info.XnZp = Height(surface, -HalfSector, HalfSector, roomY);
+            info.XpZp = Height(surface, HalfSector, HalfSector, roomY);
             if (splitDirectionIsXEqualsZ)
             {
                 info.Split = hasWall0
@@ -117,13 +113,13 @@ internal static class TenSectors
         // it is planes[0] minus planes[1] at XpZn. For example, heights of 0 and 256 at that
         // corner give a sum of 256. A sum of zero means the triangles meet there, and the sector
         // reads as unsplit.
-        int xnZn, xpZp, xnZp, xppzn, sum;
+        int xnZn, xpZp, xnZp, xpZn, sum;
         if (splitDirectionIsXEqualsZ)
         {
             xnZp = Height(planes[0], -HalfSector, HalfSector, roomY);
             xpZp = Height(planes[0], HalfSector, HalfSector, roomY);
             xnZn = Height(planes[0], -HalfSector, -HalfSector, roomY);
-            xppzn = Height(planes[1], HalfSector, -HalfSector, roomY);
+            xpZn = Height(planes[1], HalfSector, -HalfSector, roomY);
             sum = Height(planes[1], -HalfSector, -HalfSector, roomY) - xnZn;
         }
         else
@@ -131,12 +127,12 @@ internal static class TenSectors
             xpZp = Height(planes[0], HalfSector, HalfSector, roomY);
             xnZn = Height(planes[1], -HalfSector, -HalfSector, roomY);
             xnZp = Height(planes[1], -HalfSector, HalfSector, roomY);
-            xppzn = Height(planes[1], HalfSector, -HalfSector, roomY);
-            sum = Height(planes[0], HalfSector, -HalfSector, roomY) - xppzn;
+            xpZn = Height(planes[1], HalfSector, -HalfSector, roomY);
+            sum = Height(planes[0], HalfSector, -HalfSector, roomY) - xpZn;
         }
 
         info.XnZn = xnZn;
-        info.XpZn = xppzn;
+        info.XpZn = xpZn;
         info.XnZp = xnZp;
         info.XpZp = xpZp;
 
@@ -149,7 +145,7 @@ internal static class TenSectors
         if (splitDirectionIsXEqualsZ)
         {
             // A sum equal to the XpZn minus XpZp step keeps the corners as read.
-            if (sum == xppzn - xpZp)
+            if (sum == xpZn - xpZp)
             {
                 info.Split = SectorEnums.DiagonalSplit.XnZp;
                 return info;
@@ -171,11 +167,11 @@ internal static class TenSectors
                 info.Split = SectorEnums.DiagonalSplit.XnZn;
                 return info;
             }
-            else if (xnZn == xppzn)
+            else if (xnZn == xpZn)
             {
                 // The two Zn corners matched, so XpZn and XnZp move by sum instead.
                 info.Split = SectorEnums.DiagonalSplit.XpZp;
-                info.XpZn = xppzn + sum;
+                info.XpZn = xpZn + sum;
                 info.XnZp = xnZp + sum;
                 return info;
             }

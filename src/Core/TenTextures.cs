@@ -79,13 +79,13 @@ internal static class TenTextures
         return new Vector3(int.Parse(parts[0]), int.Parse(parts[1]), int.Parse(parts[2]));
     }
 
-    /// <summary>The facing a face's own corner order gives against a polygon's normal: cross(c - a, b - a) . normal.</summary>
+    /// <summary>The facing a face's own corner order gives against a polygon's normal: cross(b - a, c - a) . normal.</summary>
     private static float Facing(string[] corner, Vector3 polygonNormal)
     {
         Vector3 a = ParseKey(corner[0]);
-        Vector3 b = ParseKey(corner[2]);
-        Vector3 c = ParseKey(corner[1]);
-        return Vector3.Dot(Vector3.Cross(c - a, b - a), polygonNormal);
+        Vector3 b = ParseKey(corner[1]);
+        Vector3 c = ParseKey(corner[2]);
+        return Vector3.Dot(Vector3.Cross(b - a, c - a), polygonNormal);
     }
 
     /// <summary>
@@ -115,9 +115,9 @@ internal static class TenTextures
                 foreach (TenPolygon polygon in bucket.Polygons)
                 {
                     string[] keys = polygon.Indices.Select(i => Key(room.Positions[i].X, room.Positions[i].Y, room.Positions[i].Z)).ToArray();
-                    string facekey = string.Join("|", keys.OrderBy(k => k, StringComparer.Ordinal).Distinct());
-                    if (!byKeys.TryGetValue(facekey, out List<Poly>? at))
-                        byKeys[facekey] = at = [];
+                    string faceKey = string.Join("|", keys.OrderBy(k => k, StringComparer.Ordinal).Distinct());
+                    if (!byKeys.TryGetValue(faceKey, out List<Poly>? at))
+                        byKeys[faceKey] = at = [];
                     at.Add(new Poly(bucket, polygon, keys));
                     stats.Polygons++;
                 }
@@ -152,10 +152,10 @@ internal static class TenTextures
             int opposed = 0;
             foreach ((_, _, string[] corner, string key) in keyed)
             {
-                if (facesPerKey[key] != 1 || !byKeys.TryGetValue(key, out List<Poly>? survivors)
-                    || survivors.Count != 1) continue;
+                if (facesPerKey[key] != 1 || !byKeys.TryGetValue(key, out List<Poly>? matching)
+                    || matching.Count != 1) continue;
 
-                float facing = Facing(corner, survivors[0].Polygon.Normal);
+                float facing = Facing(corner, matching[0].Polygon.Normal);
                 if (facing > 0)
                     aligned++;
                 else
@@ -174,8 +174,8 @@ internal static class TenTextures
 
                 used.Add(key);
 
-                List<Poly> aligned1 = matching.Where(f => Facing(corner, f.Polygon.Normal) > 0 == positive).ToList();
-                Poly first = (aligned1.Count > 0 ? aligned1 : matching)[0];
+                List<Poly> sameFacing = matching.Where(f => Facing(corner, f.Polygon.Normal) > 0 == positive).ToList();
+                Poly first = (sameFacing.Count > 0 ? sameFacing : matching)[0];
 
                 // A single face over several polygons with the same corners is drawn double-sided.
                 bool doubleSided = facesPerKey[key] == 1 && matching.Count > 1;
@@ -301,11 +301,10 @@ internal static class TenTextures
             int end = ceiling ? 5 : 3;
             int corner1 = ceiling ? 0 : 2;
             int corner2 = ceiling ? 2 : 0;
-            int other = 1;
             area.TexCoord0 = Uv(corner[end]);
             area.TexCoord1 = Uv(corner[corner1]);
             area.TexCoord2 = Uv(corner[corner2]);
-            area.TexCoord3 = Uv(corner[other]);
+            area.TexCoord3 = Uv(corner[1]);
         }
         else
         {

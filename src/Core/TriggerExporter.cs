@@ -60,15 +60,15 @@ internal static class TriggerExporter
                 // 2*5+3 = 13.
                 List<ParsedFloorData>? floorInfo = trLevel.Rooms[roomIdx].Sectors[x * trLevel.Rooms[roomIdx].NumZ + z].FloorInfo;
                 if (floorInfo == null)
-                    return null!;
+                    return null;
                 // Only the first floor-data entry that holds a trigger is used.
-                return floorInfo.FirstOrDefault(f => f.Trigger != null)?.Trigger!;
+                return floorInfo.FirstOrDefault(f => f.Trigger != null)?.Trigger;
             },
             ng, false, registry, warnings);
     }
 
     internal static void ExportCore(Room[] tombRooms, int roomCount, Func<int, (int W, int H)> size,
-        Func<int, int, int, TrTrigger> getTrigger, bool ng, bool tenFormat,
+        Func<int, int, int, TrTrigger?> getTrigger, bool ng, bool tenFormat,
         ObjectRegistry registry, List<string> warnings)
     {
         // The catalog is only needed for NG levels outside the TEN format.
@@ -87,8 +87,8 @@ internal static class TriggerExporter
                 continue;
 
             // first pass: decode every sector's trigger into specs
-            var colSpecs = new List<Spec>[numX, numZ];
-            var colSig = new string?[numX, numZ];
+            var sectorSpecs = new List<Spec>[numX, numZ];
+            var sectorSignatures = new string?[numX, numZ];
             for (int x = 0; x < numX; ++x)
                 for (int z = 0; z < numZ; ++z)
                 {
@@ -98,10 +98,10 @@ internal static class TriggerExporter
                     List<Spec> specs = Decode(t, ng, catalog, registry, targetIds, warnings, rIdx, x, z, ref warnedCatalog, ref warnedUnknown, tenFormat);
                     if (specs.Count != 0)
                     {
-                        colSpecs[x, z] = specs;
+                        sectorSpecs[x, z] = specs;
                         // The whole stack is joined in order, so sectors merge only if they hold
                         // the same actions in the same order.
-                        colSig[x, z] = string.Join(";", specs.Select(s => s.Signature));
+                        sectorSignatures[x, z] = string.Join(";", specs.Select(s => s.Signature));
                     }
                 }
 
@@ -113,18 +113,18 @@ internal static class TriggerExporter
             for (int z = 0; z < numZ; ++z)
                 for (int x = 0; x < numX; ++x)
                 {
-                    string? sig = colSig[x, z];
+                    string? sig = sectorSignatures[x, z];
                     if (sig is null || used[x, z])
                         continue;
                     int x2 = x;
-                    while (x2 + 1 < numX && !used[x2 + 1, z] && colSig[x2 + 1, z] == sig)
+                    while (x2 + 1 < numX && !used[x2 + 1, z] && sectorSignatures[x2 + 1, z] == sig)
                         ++x2;
                     int z2 = z;
                     while (z2 + 1 < numZ)
                     {
                         bool same = true;
                         for (int cx = x; cx <= x2 && same; ++cx)
-                            same = !used[cx, z2 + 1] && colSig[cx, z2 + 1] == sig;
+                            same = !used[cx, z2 + 1] && sectorSignatures[cx, z2 + 1] == sig;
                         if (!same)
                             break;
                         ++z2;
@@ -133,7 +133,7 @@ internal static class TriggerExporter
                         for (int cz = z; cz <= z2; ++cz)
                             used[cx, cz] = true;
 
-                    foreach (Spec s in colSpecs[x, z]!)
+                    foreach (Spec s in sectorSpecs[x, z]!)
                     {
                         // Each spec becomes its own TriggerInstance, all sharing the same
                         // rectangle.
@@ -168,7 +168,7 @@ internal static class TriggerExporter
         // format. TEN has no 16, and anything out of range is reported and skipped.
         TriggerType? decodedType = t.SubFunction switch
         {
-            >= 0 and <= 11 => (TriggerType)(ushort)t.SubFunction,
+            >= 0 and <= 11 => (TriggerType)t.SubFunction,
             12 => ng && !ten ? TriggerType.ConditionNg : TriggerType.Climb,
             13 => ten ? TriggerType.Skeleton : TriggerType.Monkey,
             14 => ten ? TriggerType.TightRope : TriggerType.Skeleton,

@@ -59,7 +59,7 @@ public static class TenWalls
             if (sector.Type != SectorEnums.SectorType.Wall &&
                 sector.Type != SectorEnums.SectorType.BorderWall) continue;
 
-            (int X, int Z, char Axis, int Fixed, int Range, Corner WholeEnd, Corner LowHalf, (Corner, Corner) SplitCorners)[] neighbours =
+            (int X, int Z, char Axis, int Fixed, int Range, Corner LowEnd, Corner HighEnd, (Corner, Corner) NeighbourCorners)[] neighbours =
             {
                 (x, z - 1, 'z', z * 1024,       x * 1024,  Corner.XnZn, Corner.XpZn, (Corner.XnZp, Corner.XpZp)),  // -Z edge
                 (x, z + 1, 'z', (z + 1) * 1024, x * 1024,  Corner.XnZp, Corner.XpZp, (Corner.XnZn, Corner.XpZn)),  // +Z
@@ -74,18 +74,18 @@ public static class TenWalls
                 var nsec = room.Sectors[n.X, n.Z];
                 if (nsec.Type != SectorEnums.SectorType.Floor) continue;
 
-                for (int half = 0; half < 2; half++)
+                for (int end = 0; end < 2; end++)
                 {
-                    var key = (n.Axis, n.Fixed, n.Range, half);
+                    var key = (n.Axis, n.Fixed, n.Range, end);
                     if (!edges.TryGetValue(key, out var heights)) continue;
 
                     // Corners are matched by edge end: the neighbour's corner on the shared edge
                     // and the wall's own corner at that end.
-                    var cornerOnThisSide = half == 0 ? n.SplitCorners.Item1 : n.SplitCorners.Item2;
-                    var cornerOnTheEnd = half == 0 ? n.WholeEnd : n.LowHalf;
+                    var neighbourCorner = end == 0 ? n.NeighbourCorners.Item1 : n.NeighbourCorners.Item2;
+                    var wallCorner = end == 0 ? n.LowEnd : n.HighEnd;
 
-                    int curFloor = Get(nsec.Floor, cornerOnThisSide);
-                    int curCeiling = Get(nsec.Ceiling, cornerOnThisSide);
+                    int curFloor = Get(nsec.Floor, neighbourCorner);
+                    int curCeiling = Get(nsec.Ceiling, neighbourCorner);
                     // Heights within one unit of the open neighbour's floor or ceiling are
                     // dropped. With heights {0, 512, 1024, 2048}, floor 0 and ceiling 2048, this
                     // leaves {512, 1024}.
@@ -99,8 +99,8 @@ public static class TenWalls
                     else if (usable.Count == 1) { endFloor = usable[0]; endCeiling = curCeiling; }
                     else { endFloor = curFloor; endCeiling = curCeiling; }
 
-                    Vote(floorVotes, x, z, cornerOnTheEnd, endFloor);
-                    Vote(ceilingVotes, x, z, cornerOnTheEnd, endCeiling);
+                    Vote(floorVotes, x, z, wallCorner, endFloor);
+                    Vote(ceilingVotes, x, z, wallCorner, endCeiling);
                 }
             }
         }

@@ -59,9 +59,9 @@ public static class TenExporter
             string folder = Path.Combine(
                 Path.GetDirectoryName(Path.GetFullPath(prj2FilePath)) ?? ".",
                 Path.GetFileNameWithoutExtension(prj2FilePath) + "_textures");
-            var roomGpu = TenTextures.RegisterAtlases(level, ten.RoomAtlases, folder, "room", warnings);
-            var animGpu = TenTextures.RegisterAtlases(level, ten.AnimatedAtlases, folder, "animated", warnings);
-            var stats = TenTextures.Apply(ten, rooms, roomGpu, animGpu, warnings);
+            var roomTextures = TenTextures.RegisterAtlases(level, ten.RoomAtlases, folder, "room", warnings);
+            var animatedTextures = TenTextures.RegisterAtlases(level, ten.AnimatedAtlases, folder, "animated", warnings);
+            var stats = TenTextures.Apply(ten, rooms, roomTextures, animatedTextures, warnings);
             warnings.Add($"Info: {stats.FacesTextured} of {stats.Faces} room faces textured " +
                          $"({stats.FacesWithoutPolygon} faces have no polygon, " +
                          $"{stats.PolygonsUnmatched} of {stats.Polygons} polygons matched no face, " +
@@ -201,9 +201,9 @@ public static class TenExporter
                     // while its opacity is still None; if none is found, it stays unchanged.
                     var partner = rooms[j].Portals.FirstOrDefault(m =>
                         m.AdjoiningRoom == rooms[i] && m.Direction == opposite && m.Opacity == PortalOpacity.None);
-                    var tpTgt = ten.Rooms[j].Portals.FirstOrDefault(m =>
+                    var tenPartner = ten.Rooms[j].Portals.FirstOrDefault(m =>
                         m.RoomNumber == i && Normal(m) is { } on && on == opposite);
-                    if (partner != null && tpTgt != null && HasPolygonsOn(ten.Rooms[j], tpTgt))
+                    if (partner != null && tenPartner != null && HasPolygonsOn(ten.Rooms[j], tenPartner))
                         partner.Opacity = PortalOpacity.TraversableFaces;
                 }
                 catch (Exception ex)

@@ -390,16 +390,16 @@ public sealed class TenLevel
 
         if (Count(r) != 0)
         {
-            int labels = Count(r);
-            for (int i = 0; i < labels; i++)
+            int globalSets = Count(r);
+            for (int i = 0; i < globalSets; i++)
             {
                 var set = new TenEventSet { Name = r.ReadString() };
                 int n = Count(r);
                 for (int j = 0; j < n; j++) set.Events.Add(ReadEvent(r));
                 GlobalEventSets.Add(set);
             }
-            int events = Count(r);
-            for (int i = 0; i < events; i++)
+            int volumeSets = Count(r);
+            for (int i = 0; i < volumeSets; i++)
             {
                 var set = new TenEventSet { Name = r.ReadString(), Activators = r.ReadInt32() };
                 int n = Count(r);
